@@ -14,7 +14,7 @@ namespace ScopedConsoleLoggerTests;
 /// <summary>
 /// The older version, in the ScopedConsoleLogger namespace.
 /// </summary>
-public class ScopedConsoleLoggerTests
+public class OlderScopedConsoleLoggerTests
 {
     private readonly CapturingLoggerProvider _logs = new();
 
