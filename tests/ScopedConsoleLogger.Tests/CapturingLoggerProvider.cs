@@ -23,6 +23,11 @@ public sealed class CapturingLoggerProvider : ILoggerProvider, ISupportExternalS
     public List<LogEntry> Middleware =>
         Entries.Where(e => e.Category.EndsWith(".ScopedConsoleLoggerMiddleware")).ToList();
 
+    /// <summary>
+    /// The middleware's one "... responded {StatusCode} ..." entry.
+    /// </summary>
+    public LogEntry StatusLine => Middleware.Single(e => e.Message.Contains(" responded "));
+
     public ILogger CreateLogger(string categoryName) => new Logger(this, categoryName);
 
     public void SetScopeProvider(IExternalScopeProvider scopeProvider) => _scopes = scopeProvider;

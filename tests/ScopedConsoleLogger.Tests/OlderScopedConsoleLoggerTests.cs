@@ -21,8 +21,6 @@ public class OlderScopedConsoleLoggerTests
     private Task Send(Action<HttpContext> request, RequestDelegate endpoint = null) =>
         SendAsync(_logs, web => web.AddScopedConsoleLogger(), app => app.UseScopedConsoleLogger(), request, endpoint);
 
-    private LogEntry StatusLine => _logs.Middleware.Single(e => e.Message.Contains(" responded "));
-
     [Theory]
     [InlineData("with-claim", "42", false)]
     [InlineData(null, "Non-Authorized", false)]
@@ -38,8 +36,8 @@ public class OlderScopedConsoleLoggerTests
             _ => authorization
         }));
 
-        Assert.Matches(@"^HTTP/1\.1 GET / responded 200 in Elapsed:\d+\.\d{4} ms$", StatusLine.Message);
-        Assert.Contains($"userId:{expectedUserId}", StatusLine.Scopes);
+        Assert.Matches(@"^HTTP/1\.1 GET / responded 200 in Elapsed:\d+\.\d{4} ms$", _logs.StatusLine.Message);
+        Assert.Contains($"userId:{expectedUserId}", _logs.StatusLine.Scopes);
         Assert.Equal(logsError, _logs.Middleware.Any(e => e.Level == LogLevel.Error && e.Exception != null));
     }
 

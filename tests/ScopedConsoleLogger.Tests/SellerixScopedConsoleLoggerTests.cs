@@ -29,15 +29,13 @@ public class SellerixScopedConsoleLoggerTests
             request, endpoint, user);
     }
 
-    private LogEntry StatusLine => _logs.Middleware.Single(e => e.Message.Contains(" responded "));
-
     [Fact]
     public async Task BearerTokenGivesTheUserScope()
     {
         await Send(Get(Bearer(UserClaim("42"))));
 
-        Assert.Matches(@"^HTTP/1\.1 GET / responded 200 in Elapsed:\d+\.\d{4} ms$", StatusLine.Message);
-        Assert.Contains("userId:42", StatusLine.Scopes);
+        Assert.Matches(@"^HTTP/1\.1 GET / responded 200 in Elapsed:\d+\.\d{4} ms$", _logs.StatusLine.Message);
+        Assert.Contains("userId:42", _logs.StatusLine.Scopes);
     }
 
     [Theory]
@@ -50,7 +48,7 @@ public class SellerixScopedConsoleLoggerTests
 
         await Send(Get(Bearer(UserClaim("token-id"))), user: user);
 
-        Assert.Contains($"userId:{expectedUserId}", StatusLine.Scopes);
+        Assert.Contains($"userId:{expectedUserId}", _logs.StatusLine.Scopes);
         Assert.Equal(logsError, _logs.Middleware.Any(e => e.Level == LogLevel.Error));
     }
 
@@ -62,7 +60,7 @@ public class SellerixScopedConsoleLoggerTests
     {
         await Send(Get(authorization == "no-claim" ? Bearer(new Claim("name", "x")) : authorization));
 
-        Assert.Contains($"userId:{expectedUserId}", StatusLine.Scopes);
+        Assert.Contains($"userId:{expectedUserId}", _logs.StatusLine.Scopes);
         Assert.Equal(logsError, _logs.Middleware.Any(e => e.Level == LogLevel.Error && e.Exception != null));
     }
 
