@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 
 namespace ScopedConsoleLogger
@@ -142,7 +143,7 @@ namespace ScopedConsoleLogger
 
                     // The user id is the nameidentifier claim; a readable token without that claim
                     // logs as "Empty-User".
-                    return jwt.Claims.FirstOrDefault(x => x.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value.ToString() ?? "Empty-User";
+                    return jwt.Claims.FirstOrDefault(x => x.Type == ClaimTypes.NameIdentifier)?.Value ?? "Empty-User";
                 }
                 catch (Exception ex)
                 {

@@ -180,7 +180,7 @@ internal class ScopedConsoleLoggerMiddleware
 
             // A well-formed token without a NameIdentifier claim gives "Empty-Authorization".
             return token.Claims
-                    .FirstOrDefault(x => x.Type == ClaimTypes.NameIdentifier)?.Value.ToString()
+                    .FirstOrDefault(x => x.Type == ClaimTypes.NameIdentifier)?.Value
                 ?? "Empty-Authorization";
         }
         catch (Exception exception)
@@ -287,7 +287,7 @@ public enum ExcludeUrlsEnum
     /// <summary>
     /// All is SignalR combined with HealthChecks (1 | 2 = 3).
     /// </summary>
-    All = 3
+    All = SignalR | HealthChecks
 }
 
 public class ExcludeUrls : IConfigurationModel
